@@ -106,7 +106,7 @@ public class ModuleInfo
         return myProcedures;
     }
 
-    internal static int[] GetIndexes(List<string> tokens, string[] keywords)
+    internal static int[] GetIndexes(List<string> tokens, params string[] keywords)
     {
         int[] keyword_indexes = new int[keywords.Length];
         for (int i = 0; i < keyword_indexes.Length; i++)

@@ -32,31 +32,31 @@ public struct ScriptValue { //[編集禁止]
     }
 
     public static implicit operator ScriptValue(double v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(float v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(decimal v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(long v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(int v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(short v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(byte v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(bool v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     public static implicit operator ScriptValue(string v) {
-        return new ScriptValue(v);
+        return new ScriptValue((object)v);
     }
     
     public static explicit operator double(ScriptValue value) {

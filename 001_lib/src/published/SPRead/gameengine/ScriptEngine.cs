@@ -1,4 +1,3 @@
-namespace GameEngine.Scripting {
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;
@@ -3229,4 +3228,3 @@ namespace GameEngine.Scripting {
 		
 		#endregion
 	}
-}
