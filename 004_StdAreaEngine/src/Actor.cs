@@ -1,15 +1,11 @@
-using Engine;
-using Engine.Graphics;
-using Engine.Platform;
-using GameEngine;
 using Microsoft.Xna.Framework;
-using GameEngine.Utility;
+using RVIILib;
 using System.Collections.Generic;
 
 /// <summary>
 /// Represents any 3D actor (character or object) in the world
 /// </summary>
-public class Actor : Element, IActor, IRenderable, GameEngine.IBounds, IHasMember {
+public class Actor : Element, IActor, IRenderable, IBounds, IHasMember {
 	private GeometryData myGeometry;
 	private Point myOffset;
 	private bool myVisible = true;
@@ -124,6 +120,12 @@ public class Actor : Element, IActor, IRenderable, GameEngine.IBounds, IHasMembe
 	/// </summary>
 	public void DeclareData(string name) {
 		myData.Add(name, null);
+	}
+
+	public override Element Duplicate(string newTag) {
+		Actor clone = new Actor(newTag, Location);
+		CopyTo(clone);
+		return clone;
 	}
 
 	public override bool GetMember(string name, ScriptValue[] @params, out ScriptValue result) {

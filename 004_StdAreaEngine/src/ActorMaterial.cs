@@ -1,8 +1,5 @@
-using Engine;
-using Engine.Graphics;
-using GameEngine;
-using GameEngine.Utility;
 using System.Collections.Generic;
+using RVIILib;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Text;
@@ -16,6 +13,12 @@ public class ActorMaterial : Element, IRenderable {
 
 	public ActorMaterial(string tagName) : base(tagName) {
 		myMaterial = CollectionUtil.CreateCaseInsensitiveDictionary<GeometryData[][]>(4);
+	}
+
+	public override Element Duplicate(string newTag) {
+		ActorMaterial clone = new ActorMaterial(newTag);
+		CopyTo(clone);
+		return clone;
 	}
 
 	public TextureInfo TextureInfo {

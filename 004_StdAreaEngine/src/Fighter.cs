@@ -1,6 +1,11 @@
-using Engine;
-using Engine.Graphics;
-using Engine.Platform;
+/// <summary>
+/// Hero と Enemy が共有する、戦闘を行うキャラクターの要素です。
+/// </summary>
+public abstract class Fighter : Element {
+	protected Fighter(string tagName)
+		: base(tagName) {
+	}
+}
 
 public class Enemy : Fighter {
 	public Enemy(string tagName)

@@ -1,8 +1,6 @@
 using Microsoft.Xna.Framework;
-using Engine.Graphics;
 
 using Microsoft;
-using Engine;
 
 
 public class GeometryTexture {

@@ -10,12 +10,10 @@ using System.Media;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Input;
+using RVIILib;
 
-using utility;
 
 using Color = Microsoft.Xna.Framework.Graphics.Color;
 
@@ -110,6 +108,7 @@ public sealed class Johan_Sebastian_Bach : GameEngineKernel
       }
     }
     UnregisterAction(obj);
+    EndOfAction();
   }
 
   public AudioEngine AudioEngine

@@ -6,12 +6,10 @@ using System.Media;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Input;
+using RVIILib;
 
-using utility;
 
 public interface IRenderable
 {

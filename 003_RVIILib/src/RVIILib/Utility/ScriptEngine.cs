@@ -13,7 +13,7 @@ namespace RVIILib
         /// </summary>
         protected ScriptEngine.ActionProcessInfo FirstProcess { get { return this.myFirstProcess; } }
 
-        protected AppActionEngine(RVIILib.Action.UnregisterActionCallback unreg, ModuleInfo script, ScriptValue[] args)
+        protected AppActionEngine(Action.UnregisterActionCallback unreg, ModuleInfo script, ScriptValue[] args)
             : base(unreg, Johan_Sebastian_Bach.Global)
         {
             this.myFirstProcess = base.BeginProcess(script, args);

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 using Microsoft.Xna.Framework;
+using RVIILib;
 
 public class Area : Element, IRenderable
 {
@@ -370,6 +371,13 @@ public class Area : Element, IRenderable
 	{
 		myMaterialTable = new Dictionary<int, GeometryData[]>();
 		myBlocks = new AreaBlock[0];
+	}
+
+	public override Element Duplicate(string newTag)
+	{
+		Area clone = new Area(newTag);
+		CopyTo(clone);
+		return clone;
 	}
 
 	private static Dictionary<int, GeometryData[]> ParseMaterialDictionary(Stream strm)

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 
 using Microsoft.Xna.Framework;
+using RVIILib;
 using Microsoft.Xna.Framework.Graphics;
 
 public class AreaEngine : AppActionEngine {
@@ -1064,6 +1065,12 @@ public class AreaEngine : AppActionEngine {
 
 		public Zone(string tagName, Cuboid bounds) : base(tagName) {
 			myBounds = bounds;
+		}
+
+		public override Element Duplicate(string newTag) {
+			Zone clone = new Zone(newTag, myBounds);
+			CopyTo(clone);
+			return clone;
 		}
 
 		public Cuboid Bounds {

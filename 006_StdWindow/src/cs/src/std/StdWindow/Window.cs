@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Johan_Sebastian_Bach;
+using static Johan_Sebastian_Bach;
 using RVIILib;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
