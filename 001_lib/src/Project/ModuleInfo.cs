@@ -800,7 +800,7 @@ public class ModuleInfo
 
             if (curRoutine != null)
             {
-                curRoutine.Emit(Opcodes.NOP, 0, lineNumber);
+                curRoutine.Emit(Opcodes.DBG, 0, new object[] { lineNumber });
             }
 
             tokens.Clear();
