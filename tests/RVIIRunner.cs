@@ -41,6 +41,13 @@ static class RVIIRunner
         return game;
     }
 
+    /// <summary>Writes a one-colour bitmap of the given size into the game folder.</summary>
+    public static void WriteImage(string game, string path, int width, int height)
+    {
+        using (var image = new System.Drawing.Bitmap(width, height))
+            image.Save(Path.Combine(game, path), System.Drawing.Imaging.ImageFormat.Bmp);
+    }
+
     /// <summary>Runs RVII on a boot script and returns the lines it traced.</summary>
     public static string[] Run(string boot, params string[] files)
     {

@@ -36,4 +36,38 @@ END PROCEDURE
             "22 12" },
             RVIIRunner.Run(boot));
     }
+
+    [Fact]
+    public void AHeldButtonRepeatsAfterTheFirstIntervalThenEverySecondOne()
+    {
+        string boot = @"
+Import
+    Microsoft.Xna.Framework.Input
+End Import
+
+Procedure Edges(frames)
+    Dim edges = """"
+    For f = 1 To frames
+        Sleep(16)
+        Dim now = GetInputState() And 16
+        Dim before = GetPreviousInputState() And 16
+        If now <> 0 AndAlso before = 0 Then edges += "" {f}""
+    Next
+    Return edges
+End Procedure
+
+Procedure Main()
+    SetInputInterval(5, 4, 3)
+    Keyboard.HeldKeys = ""90""
+    Trace(""repeat"" + Edges(10))
+    SetInputInterval(5, 0, 0)
+    Trace(""held"" + Edges(5))
+    Keyboard.HeldKeys = """"
+    Sleep(16)
+    Keyboard.HeldKeys = ""90""
+    Trace(""pressed"" + Edges(3))
+End Procedure
+";
+        Assert.Equal(new[] { "repeat 1 4 6 8 10", "held", "pressed 1" }, RVIIRunner.Run(boot));
+    }
 }

@@ -417,11 +417,13 @@ public abstract class Element : IHasMember { //[編集禁止]
                         parencnt--;
                         break;
                     case ':' :
-                        c0 = i;
+                        if (parencnt == 1) {
+                            c0 = i;
+                        }
                         break;
                     case '>' :
                         parencnt--;
-                        if (parencnt == 0) {
+                        if (parencnt == 0 && (ir.Count > 0 || value.Substring(bgn, i - bgn).Trim().Length > 0)) {
                             ir.Add(Parse(value.Substring(bgn, c0 - bgn)), Parse(value.Substring(c0 + 1, i - c0 - 1)));
                             bgn = i + 1;
                         }
@@ -566,7 +568,7 @@ public abstract class Element : IHasMember { //[編集禁止]
         for (string line = reader.ReadLine(); line != null; line = reader.ReadLine()) {
             // 空行と ";" から始まる行は無視
             if ((line.Length > 0) && !line.StartsWith(";")) {
-                Match m = Regex.Match(line, @"\s*(.+)\s*=\s*(.*)\s*", RegexOptions.Compiled);
+                Match m = Regex.Match(line, @"\s*([^=]+)\s*=\s*(.*)\s*", RegexOptions.Compiled);
                 if (m.Success) {
                     string key = m.Groups[1].Value;
                     string value = m.Groups[2].Value;
