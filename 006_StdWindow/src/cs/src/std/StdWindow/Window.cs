@@ -596,6 +596,7 @@ public class Window : IHasCommand
 
             wo.Bounds = wit.Bounds;
             wo.ClientBounds = new Rectangle(0, 0, wit.Bounds.Width, wit.Bounds.Height);
+            wit.Bounds = wo.ClientBounds;
             wo.Add(wit);
         }
         else
