@@ -310,8 +310,8 @@ public class AreaEngine : AppActionEngine {
 		foreach (GeometryData geo in theActor.GetCurrentGeometry()) {
 			// act like 0x0x0!
 			GeometryData actual = new GeometryData(theActor);
-			actual.X = actorBounds.X.Source + geo.X * 32;
-			actual.Y = actorBounds.Y.Source + geo.Y * 32;
+			actual.X = actorBounds.X.Source + geo.X;
+			actual.Y = actorBounds.Y.Source + geo.Y;
 			actual.Z = (actorBounds.Z.Source + geo.Z) / 5 * 5;
 			actual.T = geo.T;
 
