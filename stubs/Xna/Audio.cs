@@ -6,7 +6,7 @@ namespace Microsoft.Xna.Framework.Audio
 {
     public enum AudioStopOptions { AsAuthored, Immediate }
 
-    public class AudioEngine : IDisposable
+    public class AudioEngine
     {
         private Dictionary<string, AudioCategory> categories = new Dictionary<string, AudioCategory>();
 
@@ -18,22 +18,18 @@ namespace Microsoft.Xna.Framework.Audio
         {
             AudioCategory category;
             if (!categories.TryGetValue(name, out category))
-                categories.Add(name, category = new AudioCategory(name));
+                categories.Add(name, category = new AudioCategory());
             return category;
         }
 
-        public void Dispose() { }
     }
 
     public class AudioCategory
     {
-        internal AudioCategory(string name)
+        internal AudioCategory()
         {
-            Name = name;
             Volume = 1f;
         }
-
-        public string Name { get; private set; }
 
         /// <summary>Stand-in only: the volume last set.</summary>
         public float Volume { get; private set; }
@@ -46,20 +42,17 @@ namespace Microsoft.Xna.Framework.Audio
         public WaveBank(AudioEngine audioEngine, string nonStreamingWaveBankFilename) { }
         public WaveBank(AudioEngine audioEngine, string streamingWaveBankFilename, int offset, short packetsize) { }
 
-        public bool IsDisposed { get; private set; }
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 
-    public class SoundBank : IDisposable
+    public class SoundBank
     {
         public SoundBank(AudioEngine audioEngine, string filename) { }
 
         public Cue GetCue(string name) { return new Cue(name); }
-
-        public void Dispose() { }
     }
 
-    public class Cue : IDisposable
+    public class Cue
     {
         private enum State { Prepared, Playing, Paused, Stopped }
 
@@ -91,7 +84,5 @@ namespace Microsoft.Xna.Framework.Audio
         public void Pause() { if (state == State.Playing) state = State.Paused; }
         public void Resume() { if (state == State.Paused) state = State.Playing; }
         public void Stop(AudioStopOptions options) { state = State.Stopped; }
-
-        public void Dispose() { }
     }
 }

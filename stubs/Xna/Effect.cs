@@ -11,7 +11,7 @@ namespace Microsoft.Xna.Framework.Graphics
 {
     public enum CompilerOptions { None }
     public enum TargetPlatform { Windows }
-    public enum EffectParameterType { Void, Bool, Int32, Single, String }
+    public enum EffectParameterType { Bool, Int32, Single, String }
     public struct CompilerMacro { }
     public abstract class CompilerIncludeHandler { }
     public class EffectPool { }
@@ -92,7 +92,7 @@ namespace Microsoft.Xna.Framework.Graphics
         public IEnumerable<EffectPass> Passes { get { return passes; } }
     }
 
-    public class Effect : IDisposable
+    public class Effect
     {
         private static readonly Regex Declaration = new Regex(
             @"^\s*(?:(?:uniform|extern|static|const)\s+)*(bool|int|float|string)\s+(\w+)\s*(?:=\s*(""[^""]*""|[^;]+?))?\s*;",
@@ -128,7 +128,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public void Begin() { }
         public void End() { }
-        public void Dispose() { }
 
         /// <summary>Reads the .fx text; it fails when its braces do not balance.</summary>
         public static CompiledEffect CompileEffectFromFile(string effectFile, CompilerMacro[] preprocessorDefines,

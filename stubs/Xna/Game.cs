@@ -9,14 +9,12 @@ namespace Microsoft.Xna.Framework
 {
     public class GameTime
     {
-        public GameTime(TimeSpan elapsedGameTime, TimeSpan totalGameTime)
+        public GameTime(TimeSpan elapsedGameTime)
         {
             ElapsedGameTime = elapsedGameTime;
-            TotalGameTime = totalGameTime;
         }
 
         public TimeSpan ElapsedGameTime { get; private set; }
-        public TimeSpan TotalGameTime { get; private set; }
     }
 
     public class GameServiceContainer : IServiceProvider
@@ -111,12 +109,9 @@ namespace Microsoft.Xna.Framework
         public void Run()
         {
             Initialize();
-            TimeSpan step = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
-            TimeSpan total = TimeSpan.Zero;
+            GameTime time = new GameTime(TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60));
             while (!exiting)
             {
-                total += step;
-                GameTime time = new GameTime(step, total);
                 Update(time);
                 if (exiting)
                     break;

@@ -23,8 +23,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public bool Equals(Color other) { return R == other.R && G == other.G && B == other.B && A == other.A; }
         public override bool Equals(object obj) { return obj is Color && Equals((Color)obj); }
         public override int GetHashCode() { return (A << 24) | (R << 16) | (G << 8) | B; }
-        public static bool operator ==(Color a, Color b) { return a.Equals(b); }
-        public static bool operator !=(Color a, Color b) { return !a.Equals(b); }
         public override string ToString() { return string.Format("{0},{1},{2},{3}", A, R, G, B); }
     }
 
@@ -88,8 +86,7 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public abstract class Texture : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 
     public class Texture2D : Texture
@@ -159,7 +156,6 @@ namespace Microsoft.Xna.Framework.Graphics
             drawing.Clear();
         }
 
-        public void Begin() { Begin(SpriteBlendMode.AlphaBlend); }
         public void Begin(SpriteBlendMode blendMode) { Begin(blendMode, SpriteSortMode.Deferred, SaveStateMode.None); }
 
         public void Begin(SpriteBlendMode blendMode, SpriteSortMode sortMode, SaveStateMode stateMode)

@@ -7,8 +7,6 @@ namespace Microsoft.Xna.Framework.Input
     /// <summary>Key values are Windows virtual-key codes.</summary>
     public enum Keys { None = 0 }
 
-    public enum ButtonState { Released, Pressed }
-
     [Flags]
     public enum Buttons
     {

@@ -17,12 +17,9 @@ namespace Microsoft.Xna.Framework
         public bool Equals(Point other) { return X == other.X && Y == other.Y; }
         public override bool Equals(object obj) { return obj is Point && Equals((Point)obj); }
         public override int GetHashCode() { return X ^ (Y << 16 | (int)((uint)Y >> 16)); }
-        public static bool operator ==(Point a, Point b) { return a.Equals(b); }
-        public static bool operator !=(Point a, Point b) { return !a.Equals(b); }
-        public override string ToString() { return "{X:" + X + " Y:" + Y + "}"; }
     }
 
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float X;
         public float Y;
@@ -32,14 +29,10 @@ namespace Microsoft.Xna.Framework
         public static Vector2 Zero { get { return new Vector2(); } }
         public static Vector2 One { get { return new Vector2(1, 1); } }
 
-        public bool Equals(Vector2 other) { return X == other.X && Y == other.Y; }
-        public override bool Equals(object obj) { return obj is Vector2 && Equals((Vector2)obj); }
         public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() * 397; }
-        public static bool operator ==(Vector2 a, Vector2 b) { return a.Equals(b); }
-        public static bool operator !=(Vector2 a, Vector2 b) { return !a.Equals(b); }
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float X;
         public float Y;
@@ -47,8 +40,6 @@ namespace Microsoft.Xna.Framework
 
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
 
-        public bool Equals(Vector3 other) { return X == other.X && Y == other.Y && Z == other.Z; }
-        public override bool Equals(object obj) { return obj is Vector3 && Equals((Vector3)obj); }
         public override int GetHashCode() { return (X.GetHashCode() * 397 ^ Y.GetHashCode()) * 397 ^ Z.GetHashCode(); }
     }
 
@@ -113,6 +104,5 @@ namespace Microsoft.Xna.Framework
         public override int GetHashCode() { return ((X * 397 ^ Y) * 397 ^ Width) * 397 ^ Height; }
         public static bool operator ==(Rectangle a, Rectangle b) { return a.Equals(b); }
         public static bool operator !=(Rectangle a, Rectangle b) { return !a.Equals(b); }
-        public override string ToString() { return "{X:" + X + " Y:" + Y + " Width:" + Width + " Height:" + Height + "}"; }
     }
 }
