@@ -12,8 +12,8 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
-using RVIILib;
 
+using RVIILib;
 
 using Color = Microsoft.Xna.Framework.Graphics.Color;
 

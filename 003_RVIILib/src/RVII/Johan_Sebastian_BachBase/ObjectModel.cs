@@ -8,8 +8,8 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
-using RVIILib;
 
+using RVIILib;
 
 public interface IRenderable
 {
