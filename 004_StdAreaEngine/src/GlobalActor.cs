@@ -193,7 +193,6 @@ public class Vehicle : Element, IGlobalActor {
 
 	public bool IsHover {
 		get { return GetData("IsHover").AsBoolean(); }
-		set { SetData("IsHover", value); }
 	}
 
 	public event EventHandler PositionChanged { add { myCore.PositionChanged += value; } remove { myCore.PositionChanged -= value; } }
