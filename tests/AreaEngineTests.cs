@@ -20,10 +20,11 @@ public class AreaEngineTests
             "Data/Slot01/Shader.ini", "[S_FX]\nPath=\"Content/Fx.fx\"\n",
             "Content/Fx.fx", "float Level = 1.0;\ntechnique T { pass P { } }\n",
             "Data/Slot01/Actor.ini", "[M_HERO]\nTexture=[T_HERO]\nMotion={\"Walk\", \"Wide\"}\nWalk={\"1.ini\", \"2.ini\"}\nWide={\"1.ini\"}\n\n"
-                + "[M_CART]\nTexture=[T_CART]\nMotion={\"Roll\"}\nRoll={\"1.ini\"}\n",
+                + "[M_CART]\nTexture=[T_CART]\nMotion={\"Roll\", \"Pass\"}\nRoll={\"1.ini\"}\nPass={\"1.ini\"}\n",
             "Actor/M_HERO/Walk/1.ini", "0,0,0,1,1\n",
             "Actor/M_HERO/Walk/2.ini", "0,0,0,1,-2\n",
             "Actor/M_HERO/Wide/1.ini", "0,0,0,1,1\n1,0,0,1,2\n",
+            "Actor/M_CART/Pass/1.ini", "0,0,0,2,1\n",
             "Actor/M_CART/Roll/1.ini", "0,0,0,1,1\n",
             "Data/Slot01/Area.ini", "[A_FIELD]\nTexture=[T_AREA]\nMag=False\n",
             "Area/A_FIELD/AreaMaterial.ini", "1,0,0,0,1,1\n2,0,0,0,1,1\n2,0,0,5,2,3\n3,0,0,0,1,2\n4,0,0,0,1,1\n4,0,0,5,1,4\n",
@@ -144,6 +145,9 @@ Procedure Main(n)
     Trace(""guard "", r[1], "" "", r[2] = guard)
     r = TestCollision(guard, 0, 1)
     Trace(""wide "", r[1], "" "", r[2] = [H_ONE])
+    Dim ghost = AddActor(""Ghost"", 3, 2, 0, [M_CART], ""Pass"")
+    r = TestCollision([H_ONE], 3, 2)
+    Trace(""ghost "", r[1], "" "", r[2] = ghost)
     Trace(""around "", GetAroundActors([H_ONE])[1] = rock, "" "", GetAroundActors(guard).Count)
     Dim z1 = AddZone(""Z1"", 1, 2, 0)
     Dim z2 = AddZone(""Z2"", 0, 0, 0, 1, 1, 0)
@@ -183,8 +187,8 @@ End Procedure
 ";
         Assert.Equal(new[] { "engine 1 2", "same process True", "field 7 A_FIELD True", "True H_ONE",
             "floor True True 0", "wall False 5", "step True 5", "cliff True 0",
-            "2 True True 1 2 Wide", "True True True True", "guard True True", "wide True True", "around True 0",
-            "True 000225 1 True False", "entered 1 Z1", "entered 1 Rock", "True False 1", "calm brave False True 4 False",
+            "2 True True 1 2 Wide", "True True True True", "guard False True", "wide False True", "ghost True True", "around True 0",
+            "True 000225 1 True False", "entered 1 Z1", "entered 1 Rock", "True False 2", "calm brave False True 4 False",
             "ground 1", "changed 3", "moved 3", "unloaded step True 0", "reloaded step True 5", "back" },
             RVIIRunner.RunIn(MakeAreaGame(field, engine)));
     }

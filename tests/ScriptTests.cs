@@ -240,6 +240,7 @@ End Procedure
 Import
     System.Text
     Calc = System.Math
+    Uri = System.Uri
 End Import
 
 Procedure Main()
@@ -262,10 +263,12 @@ Procedure Main()
     Trace(builder.ToString(), "" "", builder.Capacity, "" "", GetMember(builder, ""Length""), "" "", Calc.Pow(2, 10))
     SetMember(builder, ""Length"", 1)
     Trace(builder.ToString(), "" "", System.String.Concat(""p"", ""q""))
+    Dim u = CreateInstance(Uri, ""http://example.org/a/b?x=1"")
+    Trace(u.Host)
 End Procedure
 ";
         Assert.Equal(new[] { "6 3 True 6", "1 1 2 True False True", "b/a", "2.5 3 3 0.5 1.25 7 255 False 123",
-            "System.Int32 System.Int64 System.Double System.String RVII True", "xy 40 2 1024", "x pq" },
+            "System.Int32 System.Int64 System.Double System.String RVII True", "xy 40 2 1024", "x pq", "example.org" },
             RVIIRunner.Run(boot));
     }
 }

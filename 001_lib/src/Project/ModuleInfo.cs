@@ -706,6 +706,7 @@ public class ModuleInfo
                 {
                     tokens.RemoveAt(i);
                     tokens.InsertRange(i, target);
+                    i += target.Length - 1;
                 }
             }
         }

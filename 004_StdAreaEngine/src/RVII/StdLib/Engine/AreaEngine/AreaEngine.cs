@@ -467,7 +467,7 @@ public class AreaEngine : AppActionEngine {
 			}
 
 			bool? actorTest = TestCollisionWithActor(theActor, moverGeo, out var _);
-			return actorTest ?? !refuseToMove;
+			return !(actorTest ?? refuseToMove);
 		}
 		return !refuseToMove;
 	}
@@ -537,7 +537,7 @@ public class AreaEngine : AppActionEngine {
 			moverGeo_p.Z += (thereZ - floor);
 		}
 		bool? actorTest = TestCollisionWithActor(theActor, moverGeo, out thereActor);
-		return actorTest ?? !refuseToMove;
+		return !(actorTest ?? refuseToMove);
 	}
 
 	private static Cuboid ParseCuboid(ScriptValue[] @params, int start) {
