@@ -78,10 +78,12 @@ Import
     Microsoft.Xna.Framework.Graphics
 End Import
 
-Procedure Wait()
-    For i = 1 To 20
+Procedure Wait(x, y, z)
+    Dim i = 0
+    Do While TestCollision([H_ONE], x, y)[3] <> z AndAlso i < 300
         Sleep(16)
-    Next
+        i = i + 1
+    Loop
 End Procedure
 ";
 
@@ -128,7 +130,7 @@ Procedure Main(n)
     Dim previous = SetPrimaryActor([H_ONE])
     Trace(previous = Nothing, "" "", GetPrimaryActor().Tag)
     [H_ONE].OrderInClass = 1
-    Wait()
+    Wait(3, 0, 5)
     Dim r = TestCollision([H_ONE], 2, 1)
     Trace(""floor "", r[1], "" "", r[2] = Nothing, "" "", r[3])
     r = TestCollision([H_ONE], 3, 0)
@@ -174,13 +176,13 @@ Procedure Main(n)
     Sleep(16)
     Trace(""changed "", GetGroundMaterial())
     [H_ONE].X = 20
-    Wait()
+    Wait(1, 3, 0)
     Trace(""moved "", GetGroundMaterial())
     r = TestCollision([H_ONE], 1, 3)
     Trace(""unloaded step "", r[1], "" "", r[3])
     [H_ONE].X = 1
     LoadGeometry()
-    Wait()
+    Wait(1, 3, 5)
     r = TestCollision([H_ONE], 1, 3)
     Trace(""reloaded step "", r[1], "" "", r[3])
 End Procedure
@@ -226,7 +228,7 @@ Procedure Main()
     [H_ONE].Frame = 1
     SetPrimaryActor([H_ONE])
     AddActor(""Guard"", 2, 2, 0, [M_HERO], ""Wide"")
-    Wait()
+    Wait(3, 0, 5)
     Frame(""plain"")
     [A_FIELD].Mag = True
     Frame(""mag"")

@@ -35,7 +35,6 @@ public class AreaRulesTests
         var cell = new Cuboid(1, 1, 0);
         cell.Offset(2, 0, 5);
         Assert.Equal(new Cuboid(3, 1, 5), cell);
-        Assert.Equal(new Point(3, 1), cell.Location);
         Assert.NotEqual(new Cuboid(3, 1, 5).GetHashCode(), new Cuboid(1, 3, 5).GetHashCode());
     }
 

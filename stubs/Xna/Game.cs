@@ -99,7 +99,7 @@ namespace Microsoft.Xna.Framework
 
         public GameWindow Window { get; private set; }
         public GameServiceContainer Services { get; private set; }
-        public ContentManager Content { get; set; }
+        public ContentManager Content { get; }
 
         public GraphicsDevice GraphicsDevice
         {

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Microsoft.Xna.Framework.Graphics
 {
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public byte R;
         public byte G;
@@ -20,21 +20,18 @@ namespace Microsoft.Xna.Framework.Graphics
         public static Color Black { get { return new Color(0, 0, 0, 255); } }
         public static Color TransparentBlack { get { return new Color(0, 0, 0, 0); } }
 
-        public bool Equals(Color other) { return R == other.R && G == other.G && B == other.B && A == other.A; }
-        public override bool Equals(object obj) { return obj is Color && Equals((Color)obj); }
-        public override int GetHashCode() { return (A << 24) | (R << 16) | (G << 8) | B; }
         public override string ToString() { return string.Format("{0},{1},{2},{3}", A, R, G, B); }
     }
 
     public enum SurfaceFormat { Color }
     public enum MultiSampleType { None }
-    public enum RenderTargetUsage { DiscardContents, PreserveContents }
-    public enum TextureFilter { None, Point, Linear }
-    public enum SpriteBlendMode { None, AlphaBlend, Additive }
-    public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
-    public enum SaveStateMode { None, SaveState }
+    public enum RenderTargetUsage { PreserveContents }
+    public enum TextureFilter { None }
+    public enum SpriteBlendMode { None, AlphaBlend }
+    public enum SpriteSortMode { Deferred }
+    public enum SaveStateMode { None }
     [Flags]
-    public enum SpriteEffects { None = 0, FlipHorizontally = 1, FlipVertically = 2 }
+    public enum SpriteEffects { None = 0, FlipHorizontally = 1 }
 
     public class PresentationParameters
     {

@@ -3,9 +3,9 @@ using System;
 
 namespace Microsoft.Xna.Framework
 {
-    public enum PlayerIndex { One, Two, Three, Four }
+    public enum PlayerIndex { One }
 
-    public struct Point : IEquatable<Point>
+    public struct Point
     {
         public int X;
         public int Y;
@@ -13,10 +13,6 @@ namespace Microsoft.Xna.Framework
         public Point(int x, int y) { X = x; Y = y; }
 
         public static Point Zero { get { return new Point(); } }
-
-        public bool Equals(Point other) { return X == other.X && Y == other.Y; }
-        public override bool Equals(object obj) { return obj is Point && Equals((Point)obj); }
-        public override int GetHashCode() { return X ^ (Y << 16 | (int)((uint)Y >> 16)); }
     }
 
     public struct Vector2
@@ -59,11 +55,7 @@ namespace Microsoft.Xna.Framework
         public int Top { get { return Y; } }
         public int Bottom { get { return Y + Height; } }
 
-        public Point Location
-        {
-            get { return new Point(X, Y); }
-            set { X = value.X; Y = value.Y; }
-        }
+        public Point Location { get { return new Point(X, Y); } }
 
         public bool Contains(int x, int y) { return X <= x && x < Right && Y <= y && y < Bottom; }
 
@@ -100,9 +92,5 @@ namespace Microsoft.Xna.Framework
         }
 
         public bool Equals(Rectangle other) { return X == other.X && Y == other.Y && Width == other.Width && Height == other.Height; }
-        public override bool Equals(object obj) { return obj is Rectangle && Equals((Rectangle)obj); }
-        public override int GetHashCode() { return ((X * 397 ^ Y) * 397 ^ Width) * 397 ^ Height; }
-        public static bool operator ==(Rectangle a, Rectangle b) { return a.Equals(b); }
-        public static bool operator !=(Rectangle a, Rectangle b) { return !a.Equals(b); }
     }
 }
