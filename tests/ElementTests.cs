@@ -30,10 +30,11 @@ public class ElementTests
     [Fact]
     public void ReloadingATypeUpdatesItsElementsAndKeepsCommentsOut()
     {
-        Element first = Element.Load(new StringReader("[Reload]\n; X=5\nX=1\nText=\"a=b\"\n"), "ReloadType", typeof(UserElement))[0];
+        Element first = Element.Load(new StringReader("[Reload]\n; X=5\nX=1\nText=\"a=b\"\nSpaced = 3\n"), "ReloadType", typeof(UserElement))[0];
         Element second = Element.Load(new StringReader("[Reload]\nX=2\n"), "ReloadType", typeof(UserElement))[0];
         Assert.Same(first, second);
         Assert.Equal(2, first.GetData("X").Instance);
         Assert.Equal("a=b", first.GetData("Text").Instance);
+        Assert.Equal(3, first.GetData("Spaced").Instance);
     }
 }

@@ -26,12 +26,22 @@ End Procedure
     public void TheLanguageRunsEveryConstruct()
     {
         string lib = @"
+Reference
+    Root = Script/Boot.txt
+End Reference
+
 Constant Sizes
     Big = 100
 End Constant
 
+Dim factor = 2
+
 Procedure Twice(v)
-    Return v * 2
+    Return v * factor
+End Procedure
+
+Procedure Back(v)
+    Return Root.Add(v, 1)
 End Procedure
 ";
         string boot = @"
@@ -50,6 +60,7 @@ Constant Colors
 End Constant
 
 Dim counter = 10
+Dim start = M.Twice(3)
 
 Procedure Add(a, b)
     Return a + b
@@ -58,6 +69,7 @@ End Procedure
 Procedure Main()
     Trace(M.Twice(21), "" "", Twice(4), "" "", Sizes.Big)
     Trace(Colors.Red + Colors.Blue, "" "", Add(2, 3))
+    Trace(start, "" "", M.Back(6))
     counter += 5
     counter -= 1
     counter *= 2
@@ -72,6 +84,8 @@ Procedure Main()
     End If
     If x = 1 Then Trace(""one"") Else Trace(""not one"")
     If x = 5 Then Trace(""five"")
+    If x = 5 Then counter = x + 1 Else counter = 0
+    Trace(counter)
     Dim n = 0
     Do While n < 3
         n += 1
@@ -83,7 +97,7 @@ Procedure Main()
         If n = 1 Then Exit Do
     Loop While n > 0
     Trace(""do {n}"")
-    For i = 1 To 9 Step 4
+    For i = 1 To (x + 4) Step 4
         If i = 9 Then Exit For
         Trace(""for {i}"")
     Next
@@ -101,7 +115,7 @@ skip:
     Trace(builder.ToString(), "" "", Math.Max(3, 9))
 End Procedure
 ";
-        Assert.Equal(new[] { "42 8 100", "3 5", "28", "big", "not one", "five", "while 1", "while 3", "do 1", "for 1", "for 5",
+        Assert.Equal(new[] { "42 8 100", "3 5", "6 7", "28", "big", "not one", "five", "6", "while 1", "while 3", "do 1", "for 1", "for 5",
             "20 3 3", "12 RVII Example", "16 64 1 -5 3 3 16 2.5", "False False True 5 False True False", "abcd 9" },
             RVIIRunner.Run(boot, "Script/Lib.txt", lib));
     }

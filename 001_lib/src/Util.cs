@@ -80,7 +80,7 @@ public static class Util
     }
     public static bool TryParseInt32Dec(string s, out int result)
     {
-        return Int32.TryParse(s, NumberStyles.AllowTrailingSign, NumberFormatInfo.InvariantInfo, out result);
+        return Int32.TryParse(s, NumberStyles.Integer | NumberStyles.AllowTrailingSign, NumberFormatInfo.InvariantInfo, out result);
     }
     public static bool TryParseInt32Hex(string s, out int result)
     {
@@ -96,7 +96,7 @@ public static class Util
     public static bool TryParseDouble(string s, out double result)
     {
         return Double.TryParse(s, 
-            NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint,
+            NumberStyles.Float | NumberStyles.AllowTrailingSign,
             NumberFormatInfo.InvariantInfo, out result);
     }
     public static bool TryParseBoolean(string s, out bool result)

@@ -457,6 +457,10 @@ public class ModuleInfo
                 throw new Exception("文字列が閉じていません。");
             }
         }
+        if (i == start)
+        {
+            throw new Exception("文字列が閉じていません。");
+        }
 
         StringBuilder unfolded = new StringBuilder(str.Length);
         int unfold = -1;
@@ -1040,17 +1044,19 @@ public class ModuleInfo
 
                             if (refMod == null)
                             {
-                                refMod = Parse(readerGetter, ns, myRefMods.ToArray());
+                                List<ModuleInfo> known = new List<ModuleInfo>(myRefMods);
+                                known.Add(this);  // 解析中のモジュールも参照先から見つかるようにする
+                                refMod = Parse(readerGetter, ns, known.ToArray());
                                 myRefMods.Add(refMod);
-                                if (id != null)
-                                {
-                                    myModRootNs.Add(id, refMod);
-                                }
+                            }
+                            if (id != null)
+                            {
+                                myModRootNs.Add(id, refMod);
                             }
 
                             foreach (KeyValuePair<string, Dictionary<string, string>> constBlock in refMod.myConstants)
                             {
-                                myConstants[constBlock.Key] = constBlock.Value;
+                                myConstants[constBlock.Key] = CollectionUtil.CreateCaseInsensitiveDictionary(constBlock.Value);
                             }
 
                             continue;  // 次の行へ

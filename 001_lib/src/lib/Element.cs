@@ -568,7 +568,7 @@ public abstract class Element : IHasMember { //[編集禁止]
         for (string line = reader.ReadLine(); line != null; line = reader.ReadLine()) {
             // 空行と ";" から始まる行は無視
             if ((line.Length > 0) && !line.StartsWith(";")) {
-                Match m = Regex.Match(line, @"\s*([^=]+)\s*=\s*(.*)\s*", RegexOptions.Compiled);
+                Match m = Regex.Match(line, @"\s*([^=]+?)\s*=\s*(.*)\s*", RegexOptions.Compiled);
                 if (m.Success) {
                     string key = m.Groups[1].Value;
                     string value = m.Groups[2].Value;

@@ -545,9 +545,8 @@ internal class ProcedureInfo
 
     public int GetLabelIndex(string name)
     {
-        int result = -1;
-        myLabels.TryGetValue(name, out result);
-        return result;
+        int result;
+        return myLabels.TryGetValue(name, out result) ? result : -1;
     }
 
     public ScriptCommand GetCommand(int index)
@@ -1274,7 +1273,7 @@ internal class ProcedureInfo
 
                     this.ParseCondition(tokens.GetRange(1, index[0] - 1));
                     this.Emit(Opcodes.JZ, l1);
-                    this.ParseExpression(tokens.GetRange(index[0] + 1, index[1] - index[0]),
+                    this.ParseExpression(tokens.GetRange(index[0] + 1, index[1] - index[0] - 1),
                         lblDo, lblFor);
                     this.Emit(Opcodes.JMP, l2);
                     this.MarkLabel(l1);
@@ -1442,7 +1441,7 @@ internal class ProcedureInfo
                         
                         if (index[1] != -1)
                         {
-                            this.ParseCondition(tokens.GetRange(index[0] + 1, index[1] - index[0]));
+                            this.ParseCondition(tokens.GetRange(index[0] + 1, index[1] - index[0] - 1));
                             this.EmitStore(varFor[varFor.Count - 2]);
                             this.ParseCondition(tokens.GetRange(index[1] + 1, tokens.Count - index[1] - 1));
                             this.EmitStore(varFor[varFor.Count - 1]);

@@ -47,9 +47,10 @@ public abstract class GameEngineKernel : Action { //[編集禁止]
 
     public virtual void Fire() {
         // Environment
-        StreamReader sr = new StreamReader(new FileStream("Environment.ini", FileMode.Open, FileAccess.Read, FileShare.Read), Encoding.ASCII);
         Element env;
-        env = Element.Load(sr, "Environment", typeof(UserElement))[0];
+        using (StreamReader sr = new StreamReader(new FileStream("Environment.ini", FileMode.Open, FileAccess.Read, FileShare.Read), Encoding.ASCII)) {
+            env = Element.Load(sr, "Environment", typeof(UserElement))[0];
+        }
         myTextEncoding = Encoding.GetEncoding(env.GetData("Encoding").AsString());
 
         // 外部DLL/プラグインからのコマンドをインポート

@@ -116,15 +116,15 @@ public struct ScriptValue { //[編集禁止]
     }
 
     public override int GetHashCode() {
-        return v.GetHashCode();
+        return v == null ? 0 : v.GetHashCode();
     }
     public override bool Equals(object obj) {
-        return v.Equals(((ScriptValue)obj).v);
+        return obj is ScriptValue && Equals((ScriptValue)obj);
     }
     public bool Equals(ScriptValue sv) {
-        return v.Equals(sv.v);
+        return object.Equals(v, sv.v);
     }
     public override string ToString() {
-        return v.ToString();
+        return v == null ? string.Empty : v.ToString();
     }
 }

@@ -1269,7 +1269,8 @@
 
 		private ScriptValue cmdGetClock(ScriptValue[] @params)
 		{
-			return System.Diagnostics.Stopwatch.GetTimestamp() * TimeSpan.TicksPerSecond / System.Diagnostics.Stopwatch.Frequency;
+			long timestamp = System.Diagnostics.Stopwatch.GetTimestamp();
+			return timestamp / System.Diagnostics.Stopwatch.Frequency * TimeSpan.TicksPerSecond + timestamp % System.Diagnostics.Stopwatch.Frequency * TimeSpan.TicksPerSecond / System.Diagnostics.Stopwatch.Frequency;
 		}
 
 		private ScriptValue cmdGetElement(ScriptValue[] @params)
@@ -2038,14 +2039,6 @@
 
 		private void MapModuleToRuntimeSpace(ModuleInfo mod, Dictionary<string, RuntimeProcedureInfo> rpis, IDictionary<string, CommandImpl> cmdmap, ref int globalAreaSize)
 		{
-			foreach (ModuleInfo incl in mod.GetReferences())
-			{
-				if (!rpis.ContainsKey("!" + incl.GetHashCode()))
-				{
-					this.MapModuleToRuntimeSpace(incl, rpis, cmdmap, ref globalAreaSize);
-				}
-			}
-			
 			RuntimeProcedureInfo rpi;
 			
 			rpi = new RuntimeProcedureInfo(mod.GetGlobalInitializer());
@@ -2057,9 +2050,21 @@
 				rpis.Add(rpi.code.Module.GetHashCode() + "." + rpi.code.Name, rpi);
 			}
 			
+			// 自身を登録してから参照先を割り当てる (相互参照でも再帰が止まり、参照先の初期化が先に走る)
+			foreach (ModuleInfo incl in mod.GetReferences())
+			{
+				if (!rpis.ContainsKey("!" + incl.GetHashCode()))
+				{
+					this.MapModuleToRuntimeSpace(incl, rpis, cmdmap, ref globalAreaSize);
+				}
+			}
+			
 			foreach (RuntimeProcedureInfo gpi in rpis.Values)
 			{
-				this.CompileProcedure(gpi, globalAreaSize, cmdmap, rpis);
+				if (gpi.code.Module == mod)
+				{
+					this.CompileProcedure(gpi, globalAreaSize, cmdmap, rpis);
+				}
 			}
 			
 			globalAreaSize += mod.GetGlobalVariableCount();
