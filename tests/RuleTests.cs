@@ -66,8 +66,10 @@ Procedure Main()
     Sleep(16)
     Keyboard.HeldKeys = ""90""
     Trace(""pressed"" + Edges(3))
+    SetInputInterval(5, 70, 3)
+    Trace(""long"" + Edges(72))
 End Procedure
 ";
-        Assert.Equal(new[] { "repeat 1 4 6 8 10", "held", "pressed 1" }, RVIIRunner.Run(boot));
+        Assert.Equal(new[] { "repeat 1 4 6 8 10", "held", "pressed 1", "long 67 69 71" }, RVIIRunner.Run(boot));
     }
 }

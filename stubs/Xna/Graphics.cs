@@ -28,7 +28,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum RenderTargetUsage { PreserveContents }
     public enum TextureFilter { None }
     public enum SpriteBlendMode { None, AlphaBlend }
-    public enum SpriteSortMode { Deferred }
+    public enum SpriteSortMode { Deferred, Immediate }
     public enum SaveStateMode { None }
     [Flags]
     public enum SpriteEffects { None = 0, FlipHorizontally = 1 }
@@ -143,6 +143,8 @@ namespace Microsoft.Xna.Framework.Graphics
         public SpriteBatch(GraphicsDevice graphicsDevice) { GraphicsDevice = graphicsDevice; }
 
         public GraphicsDevice GraphicsDevice { get; private set; }
+
+        public void Dispose() { }
 
         /// <summary>One line a Draw of the last whole frame: texture, destination, source and colour.</summary>
         public static string LastFrame { get { return lastFrame; } }

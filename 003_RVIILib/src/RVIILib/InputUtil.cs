@@ -13,7 +13,7 @@ public static class InputUtil
 
   private static ButtonSetting[] button_settings = new ButtonSetting[32];
   private static byte[] key_button_map = new byte[64];
-  private static int[] state_buffer = new int[60];
+  private static int[] state_buffer = new int[256];
 
   private static bool IsButtonDown(GamePadState gps, int button)
   {

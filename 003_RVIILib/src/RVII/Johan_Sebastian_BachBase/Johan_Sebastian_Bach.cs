@@ -137,7 +137,11 @@ public sealed class Johan_Sebastian_Bach : GameEngineKernel
   {
     base.Fire();
 
-    var prefs = Element.Load(new StreamReader(new FileStream("RVII.ini", FileMode.Open, FileAccess.Read, FileShare.Read), TextEncoding), "RVII", typeof(UserElement))[0];
+    Element prefs;
+    using (var reader = new StreamReader(new FileStream("RVII.ini", FileMode.Open, FileAccess.Read, FileShare.Read), TextEncoding))
+    {
+      prefs = Element.Load(reader, "RVII", typeof(UserElement))[0];
+    }
     myGame.Window.ClientSizeChanged += this.myGame_Window_ClientSizeChanged;
 		myGame.Window.Title = prefs.GetData("Title").AsString();
     {
@@ -206,6 +210,10 @@ public sealed class Johan_Sebastian_Bach : GameEngineKernel
   public void LoadContent()
   {
     var gd = myGame.GraphicsDevice;
+    if (spriteBatch != null)
+    {
+      spriteBatch.Dispose();
+    }
     spriteBatch = new SpriteBatch(gd);
     planeTex = myGame.Content.Load<Texture2D>("PLANE");
 

@@ -267,7 +267,7 @@ namespace RVIILib
             var tex = oldRT.GetTexture();
 
             dev.SetRenderTarget(0, oldRT);
-            go.SpriteBatch.Begin(Microsoft.Xna.Framework.Graphics.SpriteBlendMode.None);
+            go.SpriteBatch.Begin(Microsoft.Xna.Framework.Graphics.SpriteBlendMode.None, Microsoft.Xna.Framework.Graphics.SpriteSortMode.Immediate, Microsoft.Xna.Framework.Graphics.SaveStateMode.None);
 
             fx.Begin();
 
