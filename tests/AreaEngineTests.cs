@@ -140,6 +140,7 @@ Procedure Main(n)
     r = TestCollision([H_ONE], 3, 3)
     Trace(""cliff "", r[1], "" "", r[3])
     Dim rock = AddActor(""Rock"", 2, 1, 0)
+    rock.Material = [M_CART]
     Dim guard = AddActor(""Guard"", 5, 1, 0, [M_HERO], ""Wide"")
     Trace(GetActors().Count, "" "", GetActor(""Rock"") = rock, "" "", GetActor(""None"") = Nothing, "" "", rock.OrderInClass, "" "", guard.OrderInClass, "" "", guard.Motion)
     Trace(GetAreaObject(""Guard"") = guard, "" "", GetAreaObject(""H_ONE"") = [H_ONE], "" "", GetAreaObject(""V_CART"") = [V_CART], "" "", GetAreaObject(""E_SLIME"") = Nothing)
@@ -150,6 +151,8 @@ Procedure Main(n)
     Dim ghost = AddActor(""Ghost"", 3, 2, 0, [M_CART], ""Pass"")
     r = TestCollision([H_ONE], 3, 2)
     Trace(""ghost "", r[1], "" "", r[2] = ghost)
+    ghost.Motion = ""Run""
+    Trace(""no run "", TestCollision([H_ONE], 3, 2)[1])
     Trace(""around "", GetAroundActors([H_ONE])[1] = rock, "" "", GetAroundActors(guard).Count)
     Dim z1 = AddZone(""Z1"", 1, 2, 0)
     Dim z2 = AddZone(""Z2"", 0, 0, 0, 1, 1, 0)
@@ -170,6 +173,11 @@ Procedure Main(n)
     Dim got = Nothing
     Dim found = TryGetActorData([V_CART], ""Speed"", got)
     Trace(GetActorData(guard, ""Mood""), "" "", GetActorData([H_ONE], ""Mood""), "" "", GetActorData([V_CART], ""IsHover""), "" "", found, "" "", got, "" "", TryGetActorData(guard, ""None"", got))
+    guard.OffsetX = 2
+    [H_ONE].Frame = 1
+    Dim guard2 = DuplicateElement(guard, ""Guard2"")
+    Dim hero2 = DuplicateElement([H_ONE], ""H_TWO"")
+    Trace(""copies "", GetActorData(guard2, ""Mood""), "" "", guard2.Motion, "" "", guard2.OffsetX, "" "", GetActorData(hero2, ""Mood""), "" "", hero2.Frame)
     [H_ONE].Y = 2
     Trace(""ground "", GetGroundMaterial())
     ChangeGeometry(2, 2, 0, 3)
@@ -189,8 +197,8 @@ End Procedure
 ";
         Assert.Equal(new[] { "engine 1 2", "same process True", "field 7 A_FIELD True", "True H_ONE",
             "floor True True 0", "wall False 5", "step True 5", "cliff True 0",
-            "2 True True 1 2 Wide", "True True True True", "guard False True", "wide False True", "ghost True True", "around True 0",
-            "True 000225 1 True False", "entered 1 Z1", "entered 1 Rock", "True False 2", "calm brave False True 4 False",
+            "2 True True 1 2 Wide", "True True True True", "guard False True", "wide False True", "ghost True True", "no run True", "around True 0",
+            "True 000225 1 True False", "entered 1 Z1", "entered 1 Rock", "True False 2", "calm brave False True 4 False", "copies calm Wide 2 brave 1",
             "ground 1", "changed 3", "moved 3", "unloaded step True 0", "reloaded step True 5", "back" },
             RVIIRunner.RunIn(MakeAreaGame(field, engine)));
     }

@@ -27,7 +27,7 @@ public class Actor : Element, IActor, IRenderable, IBounds, IHasMember {
 	/// The texture assigned to this actor by its ActorMaterial
 	/// </summary>
 	public TextureInfo TextureInfo {
-		get { return myMaterial.TextureInfo; }
+		get { return myMaterial != null ? myMaterial.TextureInfo : null; }
 		set { myMaterial.TextureInfo = value; }
 	}
 
@@ -125,6 +125,13 @@ public class Actor : Element, IActor, IRenderable, IBounds, IHasMember {
 	public override Element Duplicate(string newTag) {
 		Actor clone = new Actor(newTag, Location);
 		CopyTo(clone);
+		clone.myOffset = myOffset;
+		clone.myVisible = myVisible;
+		clone.myMaterial = myMaterial;
+		clone.myCurrentMotion = myCurrentMotion;
+		clone.myCurrentFrame = myCurrentFrame;
+		clone.myOrderInClass = myOrderInClass;
+		clone.myData = CollectionUtil.CreateCaseInsensitiveDictionary(myData);
 		return clone;
 	}
 

@@ -41,6 +41,9 @@ public class ActorMaterial : Element, IRenderable {
 	/// Returns the geometry at a particular frame in this motion
 	/// </summary>
 	public GeometryData[] GetGeometry(string motion, int frame) {
+		if (motion == null || !myMaterial.ContainsKey(motion)) {
+			return new GeometryData[0];
+		}
 		return myMaterial[motion][frame];
 	}
 

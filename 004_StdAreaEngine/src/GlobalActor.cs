@@ -81,6 +81,16 @@ internal sealed class GlobalActorCore {
 		myData.Add(name, null);
 	}
 
+	/// <summary>
+	/// 要素データに無い状態 (宣言されたデータ、オフセット、フレーム、順位) を複製先へ写します。
+	/// </summary>
+	public void CopyTo(GlobalActorCore dest) {
+		dest.myOffset = myOffset;
+		dest.myCurrentFrame = myCurrentFrame;
+		dest.myOrderInClass = myOrderInClass;
+		dest.myData = CollectionUtil.CreateCaseInsensitiveDictionary(myData);
+	}
+
 	private void OnPositionChanged() {
 		if (PositionChanged != null) {
 			PositionChanged(myOwner, EventArgs.Empty);
@@ -148,6 +158,7 @@ public class Hero : Fighter, IGlobalActor {
 	public override Element Duplicate(string newTag) {
 		Hero clone = new Hero(newTag);
 		CopyTo(clone);
+		myCore.CopyTo(clone.myCore);
 		return clone;
 	}
 
@@ -188,6 +199,7 @@ public class Vehicle : Element, IGlobalActor {
 	public override Element Duplicate(string newTag) {
 		Vehicle clone = new Vehicle(newTag);
 		CopyTo(clone);
+		myCore.CopyTo(clone.myCore);
 		return clone;
 	}
 
