@@ -12,7 +12,7 @@ public class GeometryMakerTests
     {
         string root = Path.Combine(Path.GetTempPath(), "gm" + Guid.NewGuid().ToString("N"));
         string tag = Path.Combine(root, "Field");
-        Directory.CreateDirectory(Path.Combine(tag, "Block"));
+        Directory.CreateDirectory(tag);
         File.WriteAllText(Path.Combine(tag, "ColorMap.ini"), "0,0,0,1\n255,255,255,2\nnot a colour\n");
         using (var layer1 = new Bitmap(3, 2))
         using (var layer2 = new Bitmap(3, 2))

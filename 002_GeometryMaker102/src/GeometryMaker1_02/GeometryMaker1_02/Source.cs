@@ -95,6 +95,7 @@ namespace GeometryMaker
                 }
 
 
+                Directory.CreateDirectory(Path.Combine(FolderPath, "Block"));
                 for (int i = 0; i < BlockList.Count; ++i)
                 {
                     using (FileStream fs = File.Create(Path.Combine(Path.Combine(FolderPath, "Block"), string.Format("{0}.ini", i))))
