@@ -13,13 +13,14 @@ Procedure Main()
     Trace(StringUtil.StartWith(""Hello"", ""h""), "" "", StringUtil.StartWith(""Hello"", ""h"", True), "" "", StringUtil.EndWith(""Hello"", ""O""), "" "", StringUtil.EndWith("""", """"))
     Trace(StringUtil.IndexOf(""banana"", ""a""), "" "", StringUtil.IndexOf(""banana"", ""a"", 3), "" "", StringUtil.IndexOf(""banana"", ""z""), "" "", StringUtil.LastIndexOf(""banana"", ""a""), "" "", StringUtil.LastIndexOf(""banana"", ""a"", 1, 3))
     Trace(StringUtil.Substring(""abcdef"", 3), "" "", StringUtil.Substring(""abcdef"", 2, 3))
+    Trace(StringUtil.IndexOf(""😀ab"", ""b""), "" "", StringUtil.IndexOf(""😀ab"", ""a"", 2), "" "", StringUtil.LastIndexOf(""😀a😀a"", ""a""), "" "", StringUtil.Compare(""x😀"", 2, ""x😀"", 2, 2), "" "", StringUtil.Compare(""😀a"", 1, ""😀b"", 1, 2))
     Trace(StringUtil.Concat({1, ""b"", 3}), "" "", StringUtil.Concat({1, 2, 3}, ""-""), "" "", StringUtil.Duplicate(""ab"", 3))
     Trace(StringUtil.ToUpper(""aBc""), "" "", StringUtil.ToLower(""aBc""))
     Dim m = StringUtil.Match(""key=42"", ""(\w+)=(\d+)"")
     Trace(m.Count, "" "", m[1], "" "", m[2], "" "", StringUtil.Match(""KEY"", ""key"") = Nothing, "" "", StringUtil.Match(""KEY"", ""(key)"", True)[1])
 End Procedure
 ";
-        Assert.Equal(new[] { "5 65 B", "-1 0 0", "True False True True", "2 4 0 6 2", "cdef bcd", "1b3 1-2-3 ababab", "ABC abc", "2 key 42 True KEY" },
+        Assert.Equal(new[] { "5 65 B", "-1 0 0", "False True False True", "2 4 0 6 2", "cdef bcd", "3 2 4 0 -1", "1b3 1-2-3 ababab", "ABC abc", "2 key 42 True KEY" },
             RVIIRunner.Run(boot));
     }
 

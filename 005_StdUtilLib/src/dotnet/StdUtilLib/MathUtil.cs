@@ -16,6 +16,10 @@ public class MathUtil : IHasCommand
 		{
 			return rnd.NextDouble();
 		}
+		if (@params.Length == 1)
+		{
+			return rnd.Next(@params[0].AsInt32());
+		}
 		return rnd.Next(@params[0].AsInt32(), @params[1].AsInt32());
 	}
 

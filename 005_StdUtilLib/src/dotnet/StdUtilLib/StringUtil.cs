@@ -38,21 +38,21 @@ public class StringUtil : IHasCommand
 			@params[1].AsInt32() - 1);
 		var dest = new System.Globalization.StringInfo(@params[2].AsString()).SubstringByTextElements(@params[3].AsInt32() - 1);
 		var len = @params[4].AsInt32();
-		if (src.Length >= len)
+		if (new System.Globalization.StringInfo(src).LengthInTextElements >= len)
 		{
 			src = new System.Globalization.StringInfo(src).SubstringByTextElements(0, len);
 		}
-		if (dest.Length >= len)
+		if (new System.Globalization.StringInfo(dest).LengthInTextElements >= len)
 		{
 			dest = new System.Globalization.StringInfo(dest).SubstringByTextElements(0, len);
 		}
 		if (@params.Length == 5)
 		{
-			return string.Compare(src, 0, dest, 0, len, false, System.Globalization.CultureInfo.InvariantCulture);
+			return string.Compare(src, dest, false, System.Globalization.CultureInfo.InvariantCulture);
 		}
 		else
 		{
-			return string.Compare(src, 0, dest, 0, len, @params[5].AsBoolean(),
+			return string.Compare(src, dest, @params[5].AsBoolean(),
 				System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
@@ -65,11 +65,11 @@ public class StringUtil : IHasCommand
 			var src = info.SubstringByTextElements(0, 1);
 			if (@params.Length == 3 && @params[2].AsBoolean())
 			{
-				return src.Equals(@params[1].AsString(), StringComparison.InvariantCulture);
+				return src.Equals(@params[1].AsString(), StringComparison.InvariantCultureIgnoreCase);
 			}
 			else
 			{
-				return src.Equals(@params[1].AsString(), StringComparison.InvariantCultureIgnoreCase);
+				return src.Equals(@params[1].AsString(), StringComparison.InvariantCulture);
 			}
 		}
 		else
@@ -86,11 +86,11 @@ public class StringUtil : IHasCommand
 			var src = info.SubstringByTextElements(info.LengthInTextElements - 1, 1);
 			if (@params.Length == 3 && @params[2].AsBoolean())
 			{
-				return src.Equals(@params[1].AsString(), StringComparison.InvariantCulture);
+				return src.Equals(@params[1].AsString(), StringComparison.InvariantCultureIgnoreCase);
 			}
 			else
 			{
-				return src.Equals(@params[1].AsString(), StringComparison.InvariantCultureIgnoreCase);
+				return src.Equals(@params[1].AsString(), StringComparison.InvariantCulture);
 			}
 		}
 		else
@@ -113,13 +113,13 @@ public class StringUtil : IHasCommand
 		}
 		if (count > 0)
 		{
-			while (enumerator.MoveNext())
+			for (var index = 0; enumerator.MoveNext(); index++)
 			{
-				if (enumerator.ElementIndex >= top)
+				if (index >= top)
 				{
 					if (enumerator.GetTextElement().Equals(dest, type))
 					{
-						return enumerator.ElementIndex + 1;
+						return index + 1;
 					}
 					else
 					{
@@ -150,13 +150,13 @@ public class StringUtil : IHasCommand
 		var lastIndex = -1;
 		if (count > 0)
 		{
-			while (enumerator.MoveNext())
+			for (var index = 0; enumerator.MoveNext(); index++)
 			{
-				if (enumerator.ElementIndex >= top)
+				if (index >= top)
 				{
 					if (enumerator.GetTextElement().Equals(dest, type))
 					{
-						lastIndex = enumerator.ElementIndex;
+						lastIndex = index;
 					}
 					count--;
 					if (count == 0)
