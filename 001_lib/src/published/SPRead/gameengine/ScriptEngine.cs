@@ -1270,7 +1270,8 @@
 		private ScriptValue cmdGetClock(ScriptValue[] @params)
 		{
 			long timestamp = System.Diagnostics.Stopwatch.GetTimestamp();
-			return timestamp / System.Diagnostics.Stopwatch.Frequency * TimeSpan.TicksPerSecond + timestamp % System.Diagnostics.Stopwatch.Frequency * TimeSpan.TicksPerSecond / System.Diagnostics.Stopwatch.Frequency;
+			long frequency = System.Diagnostics.Stopwatch.Frequency;
+			return timestamp / frequency * TimeSpan.TicksPerSecond + timestamp % frequency * TimeSpan.TicksPerSecond / frequency;
 		}
 
 		private ScriptValue cmdGetElement(ScriptValue[] @params)
