@@ -619,12 +619,12 @@ internal class ProcedureInfo
                         }
                         else if (range[0] == "&2")
                         {
-                            string lawless = DefineLabel(false);
+                            string rightSide = DefineLabel(false);
                             jnzStack.Push(DefineLabel(false));
-                            Emit(Opcodes.JNZ, lawless);
+                            Emit(Opcodes.JNZ, rightSide);
                             Emit(Opcodes.LDI, "0I00000000");
                             Emit(Opcodes.JMP, jnzStack.Peek());
-                            MarkLabel(lawless);
+                            MarkLabel(rightSide);
                         }
                         else if (range[0] == "&1")
                         {
@@ -636,12 +636,12 @@ internal class ProcedureInfo
                         }
                         else if (range[0] == "|2")
                         {
-                            string lawless = DefineLabel(false);
+                            string rightSide = DefineLabel(false);
                             jzStack.Push(DefineLabel(false));
-                            Emit(Opcodes.JZ, lawless);
+                            Emit(Opcodes.JZ, rightSide);
                             Emit(Opcodes.LDI, "0IFFFFFFFF");
                             Emit(Opcodes.JMP, jzStack.Peek());
-                            MarkLabel(lawless);
+                            MarkLabel(rightSide);
                         }
                         else if (range[0] == "|1")
                         {

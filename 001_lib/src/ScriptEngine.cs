@@ -440,12 +440,12 @@
 
 				for (int index = 0; index < rpi.local; index++)
 				{
-					VarRef ref1 = new VarRef();
+					VarRef vref = new VarRef();
 
 					{
-						ref1.ptr = this.myMemory;
-						ref1.index = this.myStackPointer + index;
-						this.myMemory[ ref1.index ].r = ref1;
+						vref.ptr = this.myMemory;
+						vref.index = this.myStackPointer + index;
+						this.myMemory[ vref.index ].r = vref;
 					}
 				}
 
@@ -562,12 +562,12 @@
 					this.myStorage = new ScriptValue[globalAreaSize];
 					for (int index = 0; index < this.myStorage.Length; index++)
 					{
-						VarRef ref1 = new VarRef();
+						VarRef vref = new VarRef();
 
 						{
-							ref1.ptr = this.myStorage;
-							ref1.index = index;
-							this.myStorage[ ref1.index ].r = ref1;
+							vref.ptr = this.myStorage;
+							vref.index = index;
+							this.myStorage[ vref.index ].r = vref;
 						}
 					}
 				}
@@ -1539,7 +1539,7 @@
 			foreach (ScriptCommand code in proc.Lines)
 			{
 				NativeCommandImpl impl = null;
-				int arg1any = (int)code.Argument1;
+				int arg1 = (int)code.Argument1;
 				object arg2 = code.Argument2;
 				
 				switch (code.Opcode)
@@ -1670,7 +1670,7 @@
 						}
 					} break;
 					case Opcodes.RET: {
-							if (arg1any != 0)
+							if (arg1 != 0)
 							{
 								impl = new NativeCommandImpl(ncRET);
 							}
@@ -1696,11 +1696,11 @@
 						} break;
 					case Opcodes.LDA: {
 							impl = new NativeCommandImpl(ncLDL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.LDG: {
 							impl = new NativeCommandImpl(ncLDG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.LDI: {
 							impl = new NativeCommandImpl(ncLDI);
@@ -1711,11 +1711,11 @@
 						} break;
 					case Opcodes.STA: {
 							impl = new NativeCommandImpl(ncSTL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.STG: {
 							impl = new NativeCommandImpl(ncSTG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.NEG: {
 							impl = new NativeCommandImpl(ncNEG);
@@ -1728,11 +1728,11 @@
 						} break;
 					case Opcodes.ADDA: {
 							impl = new NativeCommandImpl(ncADDL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.ADDG: {
 							impl = new NativeCommandImpl(ncADDG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.ADDI: {
 							impl = new NativeCommandImpl(ncADDI);
@@ -1746,11 +1746,11 @@
 						} break;
 					case Opcodes.SUBA: {
 							impl = new NativeCommandImpl(ncSUBL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.SUBG: {
 							impl = new NativeCommandImpl(ncSUBG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.SUBI: {
 							impl = new NativeCommandImpl(ncSUBI);
@@ -1764,11 +1764,11 @@
 						} break;
 					case Opcodes.MULA: {
 							impl = new NativeCommandImpl(ncMULL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.MULG: {
 							impl = new NativeCommandImpl(ncMULG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.MULI: {
 							impl = new NativeCommandImpl(ncMULI);
@@ -1782,11 +1782,11 @@
 						} break;
 					case Opcodes.DIVA: {
 							impl = new NativeCommandImpl(ncDIVL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.DIVG: {
 							impl = new NativeCommandImpl(ncDIVG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.DIVI: {
 							impl = new NativeCommandImpl(ncDIVI);
@@ -1800,11 +1800,11 @@
 						} break;
 					case Opcodes.REMA: {
 							impl = new NativeCommandImpl(ncREML);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.REMG: {
 							impl = new NativeCommandImpl(ncREMG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.REMI: {
 							impl = new NativeCommandImpl(ncREMI);
@@ -1818,11 +1818,11 @@
 						} break;
 					case Opcodes.SALA: {
 							impl = new NativeCommandImpl(ncSALL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.SALG: {
 							impl = new NativeCommandImpl(ncSALG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.SALI: {
 							impl = new NativeCommandImpl(ncSALI);
@@ -1836,11 +1836,11 @@
 						} break;
 					case Opcodes.SARA: {
 							impl = new NativeCommandImpl(ncSARL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.SARG: {
 							impl = new NativeCommandImpl(ncSARG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.SARI: {
 							impl = new NativeCommandImpl(ncSARI);
@@ -1857,11 +1857,11 @@
 						} break;
 					case Opcodes.ANDA: {
 							impl = new NativeCommandImpl(ncANDL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.ANDG: {
 							impl = new NativeCommandImpl(ncANDG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.ANDI: {
 							impl = new NativeCommandImpl(ncANDI);
@@ -1875,11 +1875,11 @@
 						} break;
 					case Opcodes.ORA: {
 							impl = new NativeCommandImpl(ncORL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.ORG: {
 							impl = new NativeCommandImpl(ncORG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.ORI: {
 							impl = new NativeCommandImpl(ncORI);
@@ -1893,11 +1893,11 @@
 						} break;
 					case Opcodes.XORA: {
 							impl = new NativeCommandImpl(ncXORL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.XORG: {
 							impl = new NativeCommandImpl(ncXORG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.XORI: {
 							impl = new NativeCommandImpl(ncXORI);
@@ -1911,11 +1911,11 @@
 						} break;
 					case Opcodes.EQA: {
 							impl = new NativeCommandImpl(ncEQL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.EQG: {
 							impl = new NativeCommandImpl(ncEQG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.EQI: {
 							impl = new NativeCommandImpl(ncEQI);
@@ -1929,11 +1929,11 @@
 						} break;
 					case Opcodes.NEA: {
 							impl = new NativeCommandImpl(ncNEL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.NEGC: {
 							impl = new NativeCommandImpl(ncNEGC);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.NEI: {
 							impl = new NativeCommandImpl(ncNEI);
@@ -1947,11 +1947,11 @@
 						} break;
 					case Opcodes.LTA: {
 							impl = new NativeCommandImpl(ncLTL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.LTG: {
 							impl = new NativeCommandImpl(ncLTG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.LTI: {
 							impl = new NativeCommandImpl(ncLTI);
@@ -1965,11 +1965,11 @@
 						} break;
 					case Opcodes.GTA: {
 							impl = new NativeCommandImpl(ncGTL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.GTG: {
 							impl = new NativeCommandImpl(ncGTG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.GTI: {
 							impl = new NativeCommandImpl(ncGTI);
@@ -1983,11 +1983,11 @@
 						} break;
 					case Opcodes.LEA: {
 							impl = new NativeCommandImpl(ncLEL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.LEG: {
 							impl = new NativeCommandImpl(ncLEG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.LEI: {
 							impl = new NativeCommandImpl(ncLEI);
@@ -2001,11 +2001,11 @@
 						} break;
 					case Opcodes.GEA: {
 							impl = new NativeCommandImpl(ncGEL);
-							arg1any = -(arg1any + 4);
+							arg1 = -(arg1 + 4);
 						} break;
 					case Opcodes.GEG: {
 							impl = new NativeCommandImpl(ncGEG);
-							arg1any += globalOffset;
+							arg1 += globalOffset;
 						} break;
 					case Opcodes.GEI: {
 							impl = new NativeCommandImpl(ncGEI);
@@ -2018,7 +2018,7 @@
 				
 				NativeCommandInfo info = new NativeCommandInfo();
 				info.IMPL = impl;
-				info.ARG1 = arg1any;
+				info.ARG1 = arg1;
 				info.ARG2 = arg2;
 				info.CP = (code.Opcode >= Opcodes.CALL && code.Opcode <= Opcodes.JNZ);
 				rpi.info.Add(info);
@@ -3198,22 +3198,22 @@
 
 		protected void TickAllProcess(TimeSpan delta)
 		{
-			foreach (ActionThreadInfo pair in this.GetAllThreads())
+			foreach (ActionThreadInfo thread in this.GetAllThreads())
 			{
-				if (pair.Running)
+				if (thread.Running)
 				{
-					this.myTargetThread = pair;
+					this.myTargetThread = thread;
 					try
 					{
-						pair.Tick(delta);
+						thread.Tick(delta);
 					}
 					catch (Exception ex)
 					{
 						Util.AppendToLog("エラーが発生しました。");
-						pair.Terminate(ex);
-						if (!pair.Running)
+						thread.Terminate(ex);
+						if (!thread.Running)
 						{
-							pair.Process.RemoveThread(pair);
+							thread.Process.RemoveThread(thread);
 						}
 					}
 					finally
@@ -3226,9 +3226,9 @@
 
 		protected void RenderAllProcess(IGraphicsDevice r)
 		{
-			foreach (ActionThreadInfo pair in this.GetAllThreads())
+			foreach (ActionThreadInfo thread in this.GetAllThreads())
 			{
-				pair.Render(r);
+				thread.Render(r);
 			}
 		}
 		

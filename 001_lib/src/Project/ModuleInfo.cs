@@ -792,9 +792,9 @@ public class ModuleInfo
 
         Stack<BlockMode> mode = new Stack<BlockMode>();
         Stack<string> ifLbls = new Stack<string>();
-        List<string> condLabels = new List<string>();
-        List<string> loopLabels = new List<string>();
+        List<string> doLabels = new List<string>();
         List<string> forLabels = new List<string>();
+        List<string> forVariables = new List<string>();
         ProcedureInfo curRoutine = null;
         string globalConstName = null;
 
@@ -1114,7 +1114,7 @@ public class ModuleInfo
 
                             if (tokens.Count > 0)
                             {
-                                curRoutine.ParseStatement(tokens, mode, ifLbls, condLabels, loopLabels, forLabels);
+                                curRoutine.ParseStatement(tokens, mode, ifLbls, doLabels, forLabels, forVariables);
                             }
                             continue;  // 次の行へ
                         }
