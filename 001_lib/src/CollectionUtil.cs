@@ -152,10 +152,10 @@ public static class CollectionUtil
                     result = new ScriptValue(this[@params[0].Instance]);
                     return true;
                 case "Keys":
-                    result = new ScriptValue((object)new StdList(Keys));
+                    result = new ScriptValue(new StdList(Keys));
                     return true;
                 case "Values":
-                    result = new ScriptValue((object)new StdList(Values));
+                    result = new ScriptValue(new StdList(Values));
                     return true;
                 #region Methods
                 case "Add":

@@ -47,8 +47,7 @@ internal class ProcedureInfo
     {
         Assembly[] asms = AppDomain.CurrentDomain.GetAssemblies();
 
-        int pws = myLines.Count * 2;
-        int[] indexTranslation = new int[pws];
+        int[] indexTranslation = new int[myLines.Count * 2];
         for (int i = 0; i < indexTranslation.Length; i++)
         {
             indexTranslation[i] = i;
@@ -1434,9 +1433,9 @@ internal class ProcedureInfo
 
                     if (index[0] >= 4)
                     {
-                        varFor.Add("@" + "F" + varFor.Count.ToString());
+                        varFor.Add("@F" + varFor.Count.ToString());
                         this.DeclareLocal(varFor[varFor.Count - 1]);
-                        varFor.Add("@" + "F" + varFor.Count.ToString());
+                        varFor.Add("@F" + varFor.Count.ToString());
                         this.DeclareLocal(varFor[varFor.Count - 1]);
                         
                         if (index[1] != -1)

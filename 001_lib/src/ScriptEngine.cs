@@ -317,7 +317,7 @@
 					NativeCommandInfo nci = null;
 					do
 					{
-						nci = ((ProcedureState)this.CurrentProcedure).GetInstruction(this.myInstructionPointer++);
+						nci = this.CurrentProcedure.GetInstruction(this.myInstructionPointer++);
 						list.Add(nci);
 					}
 					while (nci.CP == false && list.Count <= 16);
@@ -615,9 +615,7 @@
 					throw new Exception("プロシージャが必要です。");
 				}
 				
-				ActionThreadInfo ati;
-				
-				ati = new ActionThreadInfo(this, (RuntimeProcedureInfo)proc.Instance, args);
+				ActionThreadInfo ati = new ActionThreadInfo(this, (RuntimeProcedureInfo)proc.Instance, args);
 				this.myThreads.Add(ati);
 				
 				return ati;
@@ -1389,12 +1387,12 @@
 
 		private ScriptValue cmdCDbl(ScriptValue[] @params)
 		{
-			return (double)@params[0].AsDouble();
+			return @params[0].AsDouble();
 		}
 		
 		private ScriptValue cmdCSng(ScriptValue[] @params)
 		{
-			return (float)@params[0].AsSingle();
+			return @params[0].AsSingle();
 		}
 		
 		private ScriptValue cmdCDec(ScriptValue[] @params)
@@ -2126,7 +2124,6 @@
 		private static void ncCALLProc(ActionThreadInfo ati, int arg1, object _arg2)
 		{
 			object[] arg2 = (object[])_arg2;
-			string name = (string)arg2[0];
 			RuntimeProcedureInfo rpi = (RuntimeProcedureInfo)arg2[1];
 			ati.EnterProcedureFromScript(rpi, arg1);
 		}

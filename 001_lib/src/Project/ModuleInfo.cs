@@ -1274,7 +1274,7 @@ public class ModuleInfo
     {
         ModuleInfo mod = new ModuleInfo();
         mod.FilePath = source;
-        mod.myGlobalInitializer = new ProcedureInfo(mod, "!" + "init", new string[0]);
+        mod.myGlobalInitializer = new ProcedureInfo(mod, "!init", new string[0]);
         if (ref_of_root != null)
         {
             mod.myRefMods.AddRange(ref_of_root);

@@ -350,7 +350,7 @@ public abstract class Element : IHasMember { //[編集禁止]
                 int i;
                 // [note] 小数点以下が省略される場合があるため、"123"(int)としてパースされないように小数点以下を付加する。
                 if (int.TryParse(q, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) {
-                    q = q + "." + "0";
+                    q = q + ".0";
                 }
                 return q;
             } else {
