@@ -44,8 +44,7 @@ namespace GeometryMaker
                 while (Str != null)
                 {
                     bool IsValid = false;
-                    Match m;
-                    m = Regex.Match(Str, @"\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)", RegexOptions.Compiled);
+                    Match m = Regex.Match(Str, @"\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)", RegexOptions.Compiled);
                     if (m.Success)
                     {
                         int R = 0, G = 0, B = 0, Val = 0;
