@@ -53,7 +53,7 @@ namespace RVIILib
                     result = c.Name;
                     return true;
                 case "GetVariable":
-                    result = (float)c.GetVariable(@params[0].AsString());
+                    result = c.GetVariable(@params[0].AsString());
                     return true;
                 case "SetVariable":
                     c.SetVariable(@params[0].AsString(), @params[1].AsSingle());

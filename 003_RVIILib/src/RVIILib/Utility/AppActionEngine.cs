@@ -25,18 +25,18 @@ namespace RVIILib
 
         private ScriptValue cmdLoadData(ScriptValue[] @params)
         {
-            return new ScriptValue((object)Johan_Sebastian_Bach.Global.Load(@params[0].AsInt32(), @params[1].AsString(), @params[2].AsString()));
+            return new ScriptValue(Johan_Sebastian_Bach.Global.Load(@params[0].AsInt32(), @params[1].AsString(), @params[2].AsString()));
         }
 
         private ScriptValue cmdSaveData(ScriptValue[] @params)
         {
-            return new ScriptValue((ScriptValue)Johan_Sebastian_Bach.Global.Save(@params[0].AsInt32(), @params[1].AsString(), @params[2].AsString()));
+            return Johan_Sebastian_Bach.Global.Save(@params[0].AsInt32(), @params[1].AsString(), @params[2].AsString());
         }
 
         private ScriptValue cmdGetScreenSize(ScriptValue[] @params)
         {
             var ppm = Johan_Sebastian_Bach.Global.Game.GraphicsDevice.PresentationParameters;
-            return new ScriptValue((object)new PointWrapper(ppm.BackBufferWidth, ppm.BackBufferHeight));
+            return new ScriptValue(new PointWrapper(ppm.BackBufferWidth, ppm.BackBufferHeight));
         }
 
         private ScriptValue cmdToggleFullScreen(ScriptValue[] @params)
@@ -171,7 +171,7 @@ namespace RVIILib
         {
             var cue = Johan_Sebastian_Bach.Global.SoundBank.GetCue(@params[0].AsString());
             cue.Play();
-            return new ScriptValue((object)new CueWrapper(cue));
+            return new ScriptValue(new CueWrapper(cue));
         }
 
         private ScriptValue cmdSetVolume(ScriptValue[] @params)
@@ -192,7 +192,7 @@ namespace RVIILib
 
         private ScriptValue cmdMapKeyToButton(ScriptValue[] @params)
         {
-            InputUtil.MapKeyToButton(@params[0].AsInt32(), (int)@params[1].AsInt32());
+            InputUtil.MapKeyToButton(@params[0].AsInt32(), @params[1].AsInt32());
             return 0;
         }
 
