@@ -162,9 +162,9 @@ public class AreaEngine : AppActionEngine {
 
 	private static Rectangle CalcSourceBounds(int tex, int cellsInLine) {
 		return new Rectangle(
-			(Math.Abs(tex) - 1) % cellsInLine * 32,
-			(Math.Abs(tex) - 1) / cellsInLine * 32,
-			32, 32);
+			(Math.Abs(tex) - 1) % cellsInLine * Area.CellWidth,
+			(Math.Abs(tex) - 1) / cellsInLine * Area.CellHeight,
+			Area.CellWidth, Area.CellHeight);
 	}
 
 	/**
@@ -180,8 +180,8 @@ public class AreaEngine : AppActionEngine {
 			Rectangle scrPos = Johan_Sebastian_Bach.Global.Game.Window.ClientBounds;
 			if (!myViewCenter.HasValue) {
 				Point p = myPrimaryActor.Bounds.Location;
-				scrPos.X = p.X * 32 + (32 - scrPos.Width) / 2;
-				scrPos.Y = p.Y * 32 + (32 - scrPos.Height) / 2;
+				scrPos.X = p.X * Area.CellWidth + (Area.CellWidth - scrPos.Width) / 2;
+				scrPos.Y = p.Y * Area.CellHeight + (Area.CellHeight - scrPos.Height) / 2;
 				scrPos.Offset(0, myPrimaryActor.Bounds.Z.Source / 5 * -16);
 				scrPos.Offset(myPrimaryActor.Offset);
 			}
@@ -191,21 +191,21 @@ public class AreaEngine : AppActionEngine {
 			}
 			scrPos.Offset(myViewSift);
 			Rectangle scrPos_with_cood = scrPos;
-			if (scrPos_with_cood.X % 32 != 0) {
-				scrPos_with_cood.Width += 32 - scrPos_with_cood.Width % 32;
-				scrPos_with_cood.X -= scrPos_with_cood.X % 32;
+			if (scrPos_with_cood.X % Area.CellWidth != 0) {
+				scrPos_with_cood.Width += Area.CellWidth - scrPos_with_cood.Width % Area.CellWidth;
+				scrPos_with_cood.X -= scrPos_with_cood.X % Area.CellWidth;
 			}
-			if (scrPos_with_cood.Width % 32 != 0) {
-				scrPos_with_cood.Width += 32 - scrPos_with_cood.Width % 32;
+			if (scrPos_with_cood.Width % Area.CellWidth != 0) {
+				scrPos_with_cood.Width += Area.CellWidth - scrPos_with_cood.Width % Area.CellWidth;
 			}
-			if (scrPos_with_cood.Y % 32 != 0) {
-				scrPos_with_cood.Height += 32 - scrPos_with_cood.Height % 32;
-				scrPos_with_cood.Y -= scrPos_with_cood.Y % 32;
+			if (scrPos_with_cood.Y % Area.CellHeight != 0) {
+				scrPos_with_cood.Height += Area.CellHeight - scrPos_with_cood.Height % Area.CellHeight;
+				scrPos_with_cood.Y -= scrPos_with_cood.Y % Area.CellHeight;
 			}
-			if (scrPos_with_cood.Height % 32 != 0) {
-				scrPos_with_cood.Height += 32 - scrPos_with_cood.Height % 32;
+			if (scrPos_with_cood.Height % Area.CellHeight != 0) {
+				scrPos_with_cood.Height += Area.CellHeight - scrPos_with_cood.Height % Area.CellHeight;
 			}
-			scrPos_with_cood.Inflate(32, 32);
+			scrPos_with_cood.Inflate(Area.CellWidth, Area.CellHeight);
 
 			// リストの確保と初期化
 			myPrevVisibleGeometry = myCurrentBlock.GetVisibleGeometry(scrPos_with_cood, myBackground, myVisibility);
@@ -246,13 +246,13 @@ public class AreaEngine : AppActionEngine {
 				if (!myVisibility.IntersectsWith(cb)) continue;
 				foreach (GeometryData geo in a.GetCurrentGeometry()) {
 					if (!scrPos_with_cood.Intersects(new Rectangle(
-					    (cb.X.Source + geo.X) * 32 + a.Offset.X,
-					    (cb.Y.Source + geo.Y) * 32 + a.Offset.Y - (cb.Z.Source + geo.Z) / 5 * 16,
-					    32, 32)))
+					    (cb.X.Source + geo.X) * Area.CellWidth + a.Offset.X,
+					    (cb.Y.Source + geo.Y) * Area.CellHeight + a.Offset.Y - (cb.Z.Source + geo.Z) / 5 * 16,
+					    Area.CellWidth, Area.CellHeight)))
 						continue;
 					GeometryData g = new GeometryData(a);
-					g.X = (cb.X.Source + geo.X) * 32 + a.Offset.X;
-					g.Y = (cb.Y.Source + geo.Y) * 32 + a.Offset.Y;
+					g.X = (cb.X.Source + geo.X) * Area.CellWidth + a.Offset.X;
+					g.Y = (cb.Y.Source + geo.Y) * Area.CellHeight + a.Offset.Y;
 					g.Z = cb.Z.Source + geo.Z;
 					g.T = geo.T;
 					thisVisibleGeometry.Add(g);
@@ -274,7 +274,7 @@ public class AreaEngine : AppActionEngine {
 				if (!ReferenceEquals(prevImage, geo.R.TextureInfo) || geo.T.Tex != prevTexNum) {
 					prevImage = geo.R.TextureInfo;
 					prevTexNum = geo.T.Tex;
-					sourceBounds = CalcSourceBounds(prevTexNum, prevImage.Instance.Width / 32);
+					sourceBounds = CalcSourceBounds(prevTexNum, prevImage.Instance.Width / Area.CellWidth);
 					spriteEffects = prevTexNum > 0 ? SpriteEffects.None : SpriteEffects.FlipHorizontally;
 				}
 			    if(CurrentArea.GetData("Mag").AsBoolean()) {
@@ -868,8 +868,8 @@ public class AreaEngine : AppActionEngine {
 		if (myViewCenter == null) {
 			Point p = myPrimaryActor.Bounds.Location;
 			pos = new Point(
-					p.X * 32 + 32 / 2 + myPrimaryActor.Offset.X,
-					p.Y * 32 + 32 / 2 + myPrimaryActor.Offset.Y
+					p.X * Area.CellWidth + Area.CellWidth / 2 + myPrimaryActor.Offset.X,
+					p.Y * Area.CellHeight + Area.CellHeight / 2 + myPrimaryActor.Offset.Y
 						- myPrimaryActor.Bounds.Z.Source / 5 * 16);
 		}
 		else {
@@ -986,8 +986,8 @@ public class AreaEngine : AppActionEngine {
 	private void LoadIt() {
 		if (CurrentArea != null) {
 			Rectangle screenBounds = Johan_Sebastian_Bach.Global.Game.Window.ClientBounds;
-			screenBounds.Width = screenBounds.Width / 32;
-			screenBounds.Height = screenBounds.Height / 32;
+			screenBounds.Width = screenBounds.Width / Area.CellWidth;
+			screenBounds.Height = screenBounds.Height / Area.CellHeight;
 
 			Cuboid b =  myPrimaryActor.Bounds;
 			screenBounds.X = b.Location.X - screenBounds.Width / 2;
