@@ -16,7 +16,7 @@ public class AreaEngine : AppActionEngine {
 	private Queue<Area.AreaBlock[]> myLoadingBlocks = new Queue<Area.AreaBlock[]>(4);
 	private Thread myBlockLoadingThread;
 	private Exception myBlockLoadingThreadException;
-	private Point myViewSift = Point.Zero;
+	private Point myViewShift = Point.Zero;
 	private Area.AreaBlock myCurrentBlock = new Area.AreaBlock(null, null);
 	private Area.AreaBlock myLoadedBlock;
 	private Point? myViewCenter = null;
@@ -189,7 +189,7 @@ public class AreaEngine : AppActionEngine {
 				scrPos.X = myViewCenter.Value.X - scrPos.Width / 2;
 				scrPos.Y = myViewCenter.Value.Y - scrPos.Height / 2;
 			}
-			scrPos.Offset(myViewSift);
+			scrPos.Offset(myViewShift);
 			Rectangle scrPos_with_cood = scrPos;
 			if (scrPos_with_cood.X % Area.CellWidth != 0) {
 				scrPos_with_cood.Width += Area.CellWidth - scrPos_with_cood.Width % Area.CellWidth;
@@ -853,8 +853,8 @@ public class AreaEngine : AppActionEngine {
 	}
 	
 	private ScriptValue cmdShiftView(ScriptValue[] @params) {
-		myViewSift.X = @params[0].AsInt32();
-		myViewSift.Y = @params[1].AsInt32();
+		myViewShift.X = @params[0].AsInt32();
+		myViewShift.Y = @params[1].AsInt32();
 		return null;
 	}
 
