@@ -22,7 +22,7 @@ public class ActorMaterial : Element, IRenderable {
 	}
 
 	public TextureInfo TextureInfo {
-		get { return (TextureInfo)(object)this.GetData("Texture").Instance; }
+		get { return (TextureInfo)this.GetData("Texture").Instance; }
 		set { this.SetData("Texture", new ScriptValue(value)); }
 	}
 
@@ -49,7 +49,7 @@ public class ActorMaterial : Element, IRenderable {
 
 	public void LoadMaterial(Stream strm, string motion, int frame) {
 		if (!myMaterial.ContainsKey(motion)) {
-			myMaterial.Add(motion, new GeometryData[((System.Collections.IList)(object)this.GetData(motion).Instance).Count][]);
+			myMaterial.Add(motion, new GeometryData[((System.Collections.IList)this.GetData(motion).Instance).Count][]);
 		}
 
 		List<GeometryData> materialArray = new List<GeometryData>();

@@ -93,11 +93,6 @@ public class Area : Element, IRenderable
 					GeometryTexture result = s[z];
 					if (result != null)
 					{
-						GeometryData a = new GeometryData(myArea);
-						a.X = x;
-						a.Y = y;
-						a.Z = z;
-						a.T = result;
 						return result;
 					}
 				}

@@ -562,7 +562,7 @@ public class AreaEngine : AppActionEngine {
 		}
 
 		ActionProcessInfo api = base.BeginProcess(
-			((GameEngineKernel)Johan_Sebastian_Bach.Global).ParseModule(@params[1].AsString()),
+			Johan_Sebastian_Bach.Global.ParseModule(@params[1].AsString()),
 			CollectionUtil.ToArray(@params, 2));
 
 		AreaInfo ai = new AreaInfo();

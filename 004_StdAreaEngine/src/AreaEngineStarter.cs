@@ -22,7 +22,7 @@ public class AreaEngineStarter : IHasCommand {
 
 	private ScriptValue cmdDescendToEarth(ScriptValue[] @params) { 
 		myTarget.RegisterThreadAction(new AreaEngine(myTarget.UnregisterThreadAction,
-			((GameEngineKernel) Johan_Sebastian_Bach.Global).ParseModule(@params[0].AsString()),
+			Johan_Sebastian_Bach.Global.ParseModule(@params[0].AsString()),
 			CollectionUtil.ToArray<ScriptValue>(@params, 1)));
 		return null;
 	}
