@@ -122,12 +122,12 @@ public class MathUtil : IHasCommand
 
 	private static ScriptValue cmdE(ScriptValue[] @params)
 	{
-		return 2.718281828459045;
+		return System.Math.E;
 	}
 
 	private static ScriptValue cmdPI(ScriptValue[] @params)
 	{
-		return 3.1415926535897931;
+		return System.Math.PI;
 	}
 
 	private static ScriptValue cmdAbs(ScriptValue[] @params)
