@@ -592,12 +592,12 @@ public class Window : IHasCommand
         }
         else if (@params.Length == 1)
         {
-            WindowObject wit = (WindowObject)@params[0].Instance;
+            WindowObject child = (WindowObject)@params[0].Instance;
 
-            wo.Bounds = wit.Bounds;
-            wo.ClientBounds = new Rectangle(0, 0, wit.Bounds.Width, wit.Bounds.Height);
-            wit.Bounds = wo.ClientBounds;
-            wo.Add(wit);
+            wo.Bounds = child.Bounds;
+            wo.ClientBounds = new Rectangle(0, 0, child.Bounds.Width, child.Bounds.Height);
+            child.Bounds = wo.ClientBounds;
+            wo.Add(child);
         }
         else
         {
